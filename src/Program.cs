@@ -101,7 +101,7 @@ namespace ServiceApp
             _designCalculationService = _serviceProvider.GetService<IDesignCalculationService>();
             _reportService = _serviceProvider.GetService<IReportService>();
 
-            // The exception is held rather than rethrown so both a thrown load and a non-None
+            // The exception is held rather than rethrown so both a thrown load and a non-Success
             // result take the same fatal path.
             Exception ex = null;
             ServiceResult result = new ServiceResult(Result.None);
@@ -117,9 +117,9 @@ namespace ServiceApp
                 ex = exception;
             }
 
-            // LoadSettings counts as successful only when it returns Result.None; any other value,
-            // or an exception, stops initialisation here.
-            if (ex != null || result.Result != Result.None)
+            // LoadSettings counts as successful only when it returns Result.Success; any other
+            // value, or an exception, stops initialisation here.
+            if (ex != null || result.Result != Result.Success)
             {
                 // When the failure is a bad result rather than an exception, ex is null and only
                 // the message is logged.
@@ -135,7 +135,7 @@ namespace ServiceApp
             _logger.Info("ElectronCGI AppInit(): Settings service initialized successfully.");
 
             // Clean up any leftover expired logs
-            logService.DeleteExpiredLogs();
+            logService.DeleteExpiredLogs(_settingsService.Settings.LogRetentionDays);
 
             return new ServiceResult(Result.Success);
         }

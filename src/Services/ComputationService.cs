@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using ServiceApp.Extensions;
 using ServiceApp.Models;
 
 namespace ServiceApp.Services
@@ -16,10 +17,14 @@ namespace ServiceApp.Services
         }
 
         /// <summary>
-        /// The body is empty, so calling this leaves the projection unchanged.
+        /// Cuts each ion's Value to 7 significant digits with Adjust4Truncate.
         /// </summary>
         public void AdjustForTruncation(ProjectionModel projection)
         {
+            foreach (var ion in projection.Ions)
+            {
+                ion.Value = ion.Value.Adjust4Truncate();
+            }
         }
     }
 }

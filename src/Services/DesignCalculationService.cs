@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ServiceApp.Enums;
 using ServiceApp.Models;
-using ServiceApp.Models.Settings;
 using System;
 using System.Collections.Generic;
 
@@ -1285,7 +1284,7 @@ namespace ServiceApp.Services
 
 			if (retStatus == 0)
 			{
-				if (model.Pass[passNumber].CalcData.rej[passNumber] > 0.0)
+				if (model.Pass[passNumber].CalcData.rej[0] > 0.0)
 				{
 					for (int i = 0; i <= 13; i++)
 					{

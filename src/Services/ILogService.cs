@@ -7,7 +7,7 @@ namespace ServiceApp.Services
     {
         ServiceResult InitLogger(LogLevel logLevel);
         ServiceResult UpdateLogLevel(LogLevel logLevel);
-        ServiceResult DeleteExpiredLogs();
+        ServiceResult DeleteExpiredLogs(int retentionDays);
         /// <summary>
         /// section names the log block; isNew sets whether the entry starts a new log.
         /// </summary>

@@ -41,14 +41,16 @@ namespace ServiceApp.Services
             };
 
             config.AddTarget(fileTarget);
+
+            // "*" matches every logger name, so all events at logLevel or above go to the daily
+            // file. The rule is in the configuration before it is assigned, so loggers that
+            // already exist are reconfigured with it.
+            LoggingRule rule = new LoggingRule("*", logLevel, fileTarget);
+            config.LoggingRules.Add(rule);
+
             // Assigning a fresh configuration replaces any earlier one, so calling InitLogger
             // again drops previously added rules.
             LogManager.Configuration = config;
-
-            // "*" matches every logger name, so all events at logLevel or above go to the daily
-            // file.
-            LoggingRule rule = new LoggingRule("*", logLevel, fileTarget);
-            LogManager.Configuration.LoggingRules.Add(rule);
 
             // The logger is fetched only after the rule exists, so it is created with the file
             // rule already in place.
@@ -64,13 +66,15 @@ namespace ServiceApp.Services
             // changed, not only the one InitLogger added.
             foreach(var rule in LogManager.Configuration.LoggingRules)
             {
-                rule.SetLoggingLevels(LogLevel.Fatal, logLevel);
+                rule.SetLoggingLevels(logLevel, LogLevel.Fatal);
             }
+            // Loggers that already exist keep their old levels until they are reconfigured.
+            LogManager.ReconfigExistingLoggers();
 
             return new ServiceResult(Result.Success);
         }
 
-        public ServiceResult DeleteExpiredLogs()
+        public ServiceResult DeleteExpiredLogs(int retentionDays)
         {
             try
             {
@@ -79,10 +83,10 @@ namespace ServiceApp.Services
                 foreach (string file in Directory.GetFiles(_logPath, "*.log"))
                 {
                     FileInfo fInfo = new FileInfo(file);
-                    // Uses last access time against a cutoff of five days before now. For example,
-                    // a check run at noon deletes files last accessed before noon five days
-                    // earlier.
-                    if (fInfo.LastAccessTime < DateTime.Now.AddDays(-5))
+                    // Uses last access time against a cutoff of retentionDays before now. For
+                    // example, with 5 a check run at noon deletes files last accessed before noon
+                    // five days earlier.
+                    if (fInfo.LastAccessTime < DateTime.Now.AddDays(-retentionDays))
                         fInfo.Delete();
                 }
             }
@@ -97,8 +101,57 @@ namespace ServiceApp.Services
             return new ServiceResult(Result.Success);
         }
 
+        /// <summary>
+        /// Writes at Debug level one line per pass: the section, then the CalcData values that
+        /// GetLogProperties lists, comma-separated. With isNew, the names come first as a VB
+        /// statement. Takes its own logger, since the service provider's instance never runs
+        /// InitLogger.
+        /// </summary>
         public void LogValues(ProjectionModel model, string section, bool isNew = false)
         {
+            NLog.ILogger logger = LogManager.GetCurrentClassLogger();
+            List<ParamType> props = GetLogProperties();
+
+            if (isNew)
+            {
+                string vbString = "dataString = ";
+                int nameIdx = 0;
+
+                foreach (var prop in props)
+                {
+                    List<string> names = prop.DimCount == 0 ? new List<string> { prop.Name } : GetProps(prop)["VB"];
+                    foreach (var name in names)
+                    {
+                        vbString += name + " & \",\" & ";
+                        vbString = AddVBContinuation(vbString, ++nameIdx);
+                    }
+                }
+
+                // The separator after the last name is cut off.
+                logger.Debug(vbString.Substring(0, vbString.Length - 9));
+            }
+
+            foreach (var pass in model.Pass)
+            {
+                var values = new List<string> { section };
+
+                // The first entry, "section", is the section itself; the others are CalcData members.
+                foreach (var prop in props.GetRange(1, props.Count - 1))
+                {
+                    object value = typeof(ProjectionModel.CalculatedData).GetProperty(prop.Name).GetValue(pass.CalcData);
+                    if (value is Array array)
+                    {
+                        foreach (var entry in array)
+                            values.Add(Convert.ToString(entry));
+                    }
+                    else
+                    {
+                        values.Add(Convert.ToString(value));
+                    }
+                }
+
+                logger.Debug(string.Join(",", values));
+            }
         }
 
         /// <summary>
