@@ -2546,6 +2546,7 @@ namespace ServiceApp.Services
 
 		private void DebugOut(ProjectionModel model, Int32 passNumber)
 		{
+			_logService.LogValues(model, "DebugOut");
 		}
     }
 }

@@ -40,13 +40,17 @@ namespace ServiceApp.Tests
         [Fact]
         public void LogLevelDebug_DesignCalculationLogsItsValuesForEachPass()
         {
+            var projection = Sample.Projection();
+            projection["Pass"][0]["RecircFlow"] = 10;
+
             using (var app = new ServiceAppProcess(ProfileWithSettings("{\"LogLevel\":\"Debug\"}")))
             {
-                var rawWater = app.Result("CalculateRawWater", Sample.Projection().Arg())["Data"];
+                var rawWater = app.Result("CalculateRawWater", projection.Arg())["Data"];
                 app.Result("CalcDesignCalculation", rawWater.Arg());
 
-                var lines = app.Log.Split('\n').Where(line => line.Contains("|DEBUG|") && line.Contains("|Entering Calc,")).ToList();
-                Assert.Equal(2, lines.Count);
+                var lines = app.Log.Split('\n').Where(line => line.Contains("|DEBUG|")).ToList();
+                Assert.Equal(2, lines.Count(line => line.Contains("|Entering Calc,")));
+                Assert.Equal(6, lines.Count(line => line.Contains("|DebugOut,")));
             }
         }
 
