@@ -95,9 +95,7 @@ namespace ElectronCgi.DotNet
 
             try
             {
-                var argsJson = (string)request["args"];
-                var args = argsJson == null ? JValue.CreateNull() : JToken.Parse(argsJson);
-                var result = handler(args);
+                var result = handler(JToken.Parse((string)request["args"]));
 
                 return new JObject
                 {
