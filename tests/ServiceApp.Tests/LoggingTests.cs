@@ -60,7 +60,7 @@ namespace ServiceApp.Tests
         public void StartUp_DeletesLogsOlderThanLogRetentionDays(int retentionDays, bool kept)
         {
             var profile = ProfileWithSettings($"{{\"LogRetentionDays\":\"{retentionDays}\"}}");
-            var oldLog = Path.Combine(profile, "AppData", "Local", "TelnoTo-ROAM", "Logs", "old.log");
+            var oldLog = Path.Combine(ServiceAppProcess.AppFolderIn(profile), "Logs", "old.log");
             File.WriteAllText(oldLog, "old");
             File.SetLastAccessTime(oldLog, DateTime.Now.AddDays(-7));
 

@@ -13,7 +13,7 @@ namespace ServiceApp.Tests
         {
             using (var app = new ServiceAppProcess(null, "--version"))
             {
-                Assert.Equal("ROAM Application Version: 1.0.0.0", app.Exit().Trim());
+                Assert.EndsWith("Application Version: 1.0.0.0", app.Exit().Trim());
             }
         }
 

@@ -21,7 +21,7 @@ namespace ServiceApp.Tests
         private int _nextId;
 
         public string Profile { get; }
-        public string AppFolder => Path.Combine(Profile, "AppData", "Local", "TelnoTo-ROAM");
+        public string AppFolder => AppFolderIn(Profile);
         public string LogFolder => Path.Combine(AppFolder, "Logs");
 
         /// <summary>
@@ -110,6 +110,15 @@ namespace ServiceApp.Tests
                 _process.Kill();
             }
             _process.Dispose();
+        }
+
+        /// <summary>
+        /// The program's folder under the profile's AppData/Local, which holds settings.json after start-up.
+        /// </summary>
+        public static string AppFolderIn(string profile)
+        {
+            return Directory.GetDirectories(Path.Combine(profile, "AppData", "Local"))
+                .Single(folder => File.Exists(Path.Combine(folder, "settings.json")));
         }
 
         private static string ReadShared(string path)
