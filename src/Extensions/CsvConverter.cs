@@ -27,7 +27,8 @@ namespace ServiceApp.Extensions
 
             Type type = typeof(T);
 
-            var properties = type.GetProperties();
+            // Indexers such as string's Chars take an argument, so they are left out.
+            var properties = type.GetProperties().Where(p => p.GetIndexParameters().Length == 0).ToArray();
             var param = Expression.Parameter(type, "x");
 
             var doublequote = Expression.Constant("\"");

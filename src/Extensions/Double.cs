@@ -18,7 +18,10 @@ namespace ServiceApp.Extensions
             if (result.Contains('.'))
                 significantDigits++;
 
-            if (result.Length >= significantDigits)
+            // Only digits after the decimal point are cut: a value whose integer part reaches the
+            // limit, or one in exponent form, is kept as it is.
+            int indexOfPoint = result.IndexOf('.');
+            if (result.Length >= significantDigits && indexOfPoint >= 0 && indexOfPoint < significantDigits - 1 && !result.Contains('E'))
             {
                 // raw truncating
                 result = result.Substring(0, significantDigits);

@@ -422,12 +422,12 @@ namespace ServiceApp.Services
 				ref sWar,
 				ref sWar2,
 				ref sScaleant,
-				model.LSI,
-				model.RawWater.KspCaSO4,
-				model.RawWater.KspCaF2,
-				model.RawWater.KspSrSO4,
-				model.RawWater.KspBaSO4,
-				model.RawWater.SilicaSat,
+				model.Pass2Conc.LSI,
+				model.Pass2Conc.KspCaSO4,
+				model.Pass2Conc.KspCaF2,
+				model.Pass2Conc.KspSrSO4,
+				model.Pass2Conc.KspBaSO4,
+				model.Pass2Conc.SilicaSat,
 				ref sScalant,
 				ref SDIndex,
 				ref antiscaIn,
@@ -729,7 +729,7 @@ namespace ServiceApp.Services
 
 			String chemType = model.Pass[1].ChemType;
 
-			if (flag == 0 || flag == 3)
+			if (flag == 0 || flag == 1 || flag == 3)
 			{
 				chemType = model.Pass[0].ChemType;
 			}
@@ -1276,8 +1276,9 @@ namespace ServiceApp.Services
 
 			Double retStatus = model.Pass[passNumber].CalcData.RetStatus;
 
-			// 6 is the Iterate_While timeout.
-			if (retStatus == 6)
+			// 6 is the Iterate_While timeout, 5 a dead end and 7 the bisection running out of
+			// rounds.
+			if (retStatus == 5 || retStatus == 6 || retStatus == 7)
 			{
 				return new ServiceResult(Result.Error, "Program Does Not Converge.");
 			}
@@ -1300,11 +1301,12 @@ namespace ServiceApp.Services
 					model.Pass[passNumber].CalcData.ion_ppmp[i] = (model.Pass[passNumber].CalcData.PProd * model.Pass[passNumber].CalcData.ion_ppmp[i] + model.Pass[passNumber].CalcData.Blend * model.Pass[passNumber].CalcData.t_ion_ppm[i]) / (model.Pass[passNumber].CalcData.PProd + model.Pass[passNumber].CalcData.Blend);
 				}
 
-				// A negative stage result sets RetStatus 1 and skips pH and dose, yet the method
-				// still reports success.
+				// A negative stage result sets RetStatus 1, skips pH and dose and is reported as
+				// an error.
 				if (Prepare_Passes(model, passNumber) != 0)
 				{
 					model.Pass[passNumber].CalcData.RetStatus = 1;
+					return new ServiceResult(Result.Error, "A stage value is negative. Program Does Not Converge.");
 				}
 				else
 				{
@@ -1385,6 +1387,10 @@ namespace ServiceApp.Services
 
 			//InitPressure: Calculate pressure, after setting recirculation flow to 0.
 			var result = Initialize(model, 0, 0);
+			if (result.Result != Result.Success)
+			{
+				return result;
+			}
 
 			DebugOut(model, 0);
 
@@ -2382,8 +2388,8 @@ namespace ServiceApp.Services
 				{
 					S = S + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
 					S = S + " You will be required to mix a diluted solution of antiscalant. ";
-					S = S + "For every 38 liters of volume in your solution tank, mix " + antiscalantVolume.ToString("0.0") + " liters of ";
-					S = S + "antiscalant with " + permeateVolume.ToString("0.0") + " liters of RO permeate water. ";
+					S = S + "For every 38 liters of volume in your solution tank, mix " + (3.8 * antiscalantVolume).ToString("0.0") + " liters of ";
+					S = S + "antiscalant with " + (3.8 * permeateVolume).ToString("0.0") + " liters of RO permeate water. ";
 					S = S + "Inject this solution into the RO feedstream at a rate of 3 ml/min. ";
 				}
 				S = S + "Antiscalant should be injected at a point where there is a turbulent ";
@@ -2465,12 +2471,12 @@ namespace ServiceApp.Services
 			if (SilicaSat > 125.0)
 			{
 				Warn2[10] = true;
+				exceeded = true;
 			}
 
-			if (SilicaSat > 100.0 && SilicaSat < 125.0)
+			if (SilicaSat > 100.0 && SilicaSat <= 125.0)
 			{
 				Warn2[11] = true;
-				exceeded = true;
 			}
 
 			if (model.Pass[passNumber].CalcData.BetaWarning == 1)

@@ -53,12 +53,13 @@ namespace ServiceApp.Services
                 // serializing, so the file records which build saved it.
                 projection.AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                // Creates the file or overwrites an existing one.
-                using (StreamWriter sw = new StreamWriter(filePath))
+                // The JSON is built in memory first, so a failure leaves an existing file as it
+                // was. The file is then created or overwritten.
+                using (StringWriter sw = new StringWriter())
                 {
                     // Working on a JObject removes the computed parts from the output only; the
                     // model itself keeps them.
-                    JObject proj = JObject.FromObject(projection);
+                    JObject proj = JObject.FromObject(projection, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } }));
                     proj.Remove("Membrans");
                     proj.Remove("VPPM");
                     proj.Remove("VCacO3");
@@ -71,8 +72,10 @@ namespace ServiceApp.Services
                     ((JObject)pass[1]).Remove("CalcData");
 
                     // StringEnumConverter writes enum values by name rather than as numbers.
+                    // FromObject takes it too, since it turns enums into plain values first.
                     string json = proj.ToString(Formatting.Indented, new StringEnumConverter());
                     sw.Write(json);
+                    File.WriteAllText(filePath, sw.ToString());
                 }
             }
             catch (Exception ex)

@@ -76,11 +76,11 @@ namespace ServiceApp.Services
 
             if (model.CatMeq > model.AnMeq)
             {
-                model.Ions[10].Value += 35.5 * difference;
+                model.Ions[10].Value += 35.5 * difference / PpmPerUnit(model.Ions[10], 10);
             }
             else
             {
-                model.Ions[2].Value += 23 * difference;
+                model.Ions[2].Value += 23 * difference / PpmPerUnit(model.Ions[2], 2);
             }
 
             CalculateSummation(model);
@@ -266,12 +266,12 @@ namespace ServiceApp.Services
                 {
                     model.VPPM[i] = model.Ions[i].Value * _IonUnitConvFactors[i].CaCO3;
                     model.VCacO3[i] = model.Ions[i].Value;
-                    model.VMilli[i] = model.Ions[i].Value / _IonUnitConvFactors[i].meqL;
+                    model.VMilli[i] = model.VPPM[i] / _IonUnitConvFactors[i].meqL;
                 }
                 else
                 {
                     model.VPPM[i] = model.Ions[i].Value * _IonUnitConvFactors[i].meqL;
-                    model.VCacO3[i] = model.Ions[i].Value * _IonUnitConvFactors[i].CaCO3;
+                    model.VCacO3[i] = model.VPPM[i] / _IonUnitConvFactors[i].CaCO3;
                     model.VMilli[i] = model.Ions[i].Value;
                 }
                 
@@ -297,6 +297,20 @@ namespace ServiceApp.Services
             model.TDS = model.CationPpm + model.AnionPpm + model.VPPM[13];
             model.CationsTotal = model.CatMeq;
             model.AnionsTotal = model.AnMeq;
+        }
+
+        /// <summary>
+        /// The ppm in one unit of the ion's value as entered, as CalculateSummation reads it, so an
+        /// amount in ppm can be added to the value.
+        /// </summary>
+        private double PpmPerUnit(IonModel ion, int i)
+        {
+            if (ion.UnitType == "ppm")
+            {
+                return 1.0;
+            }
+
+            return ion.UnitType == "CaCO3" ? _IonUnitConvFactors[i].CaCO3 : _IonUnitConvFactors[i].meqL;
         }
 
         private void CalculateCO2CO3(ProjectionModel model)

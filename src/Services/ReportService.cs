@@ -24,10 +24,9 @@ namespace ServiceApp.Services
                 data = data.Remove(0, "data:application/pdf;base64,".Length);
             }
 
-            Byte[] bytes = Convert.FromBase64String(data);
-
             try
             {
+                Byte[] bytes = Convert.FromBase64String(data);
                 File.WriteAllBytes(model.FilePath, bytes);
             }
             catch (Exception e)

@@ -128,7 +128,9 @@ namespace ServiceApp.Services
                 using (StreamReader sr = new StreamReader(_settingsPath))
                 {
                     var json = sr.ReadToEnd();
-                    ((ISettingsService)this).Settings = JsonConvert.DeserializeObject<SettingsModel>(json);
+                    // An empty or "null" file gives null, so a fresh model takes its place and
+                    // ValidateSettings fills in the defaults.
+                    ((ISettingsService)this).Settings = JsonConvert.DeserializeObject<SettingsModel>(json) ?? new SettingsModel();
                 }
 
                 // Elements come from a separate file and are attached after deserialising, because

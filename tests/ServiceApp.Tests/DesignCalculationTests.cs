@@ -122,15 +122,33 @@ namespace ServiceApp.Tests
         }
 
         [Fact]
-        public void CalcDesignCalculation_ProductFlowTooLow_AnswersError()
+        public void CalcDesignCalculation_RecirculationWithAdjustedpH_DosesPass1sChemical()
         {
             var projection = Projection();
-            projection["Pass"][0]["ProductFlow"] = 0.01;
+            projection["Pass"][0]["RecircFlow"] = 10;
+            projection["Pass"][0]["AdjustedpH"] = 6.5;
+
+            var pass = Calculated(projection)["Pass"][0];
+
+            Assert.Equal("H2SO4", (string)pass["ChemType"]);
+            Assert.Equal(55.1, (double)pass["ChemDosage"], 0.1);
+        }
+
+        [Theory]
+        [InlineData(0.01, 75, 0, "Program does not converge. FeedAv is too low.")]
+        [InlineData(0.01, 75, 10, "Program does not converge. FeedAv is too low.")]
+        [InlineData(400, 50, 0, "A stage value is negative. Program Does Not Converge.")]
+        public void CalcDesignCalculation_UnworkableDesign_AnswersError(double productFlow, double recovery, double recircFlow, string message)
+        {
+            var projection = Projection();
+            projection["Pass"][0]["ProductFlow"] = productFlow;
+            projection["Pass"][0]["Recovery"] = recovery;
+            projection["Pass"][0]["RecircFlow"] = recircFlow;
 
             var result = Calc(projection);
 
             Assert.Equal(2, (int)result["Result"]);
-            Assert.Equal("Program does not converge. FeedAv is too low.", (string)result["Data"]);
+            Assert.Equal(message, (string)result["Data"]);
         }
 
         [Fact]

@@ -32,6 +32,24 @@ namespace ServiceApp.Tests
         }
 
         [Fact]
+        public void SaveProjection_Failing_LeavesTheEarlierFile()
+        {
+            using (var app = new ServiceAppProcess())
+            {
+                var path = Path.Combine(app.Profile, "sample.json");
+                app.Result("SaveProjection", new JObject { ["filePath"] = path, ["data"] = Sample.Projection() }.Arg());
+                var earlier = File.ReadAllText(path);
+                var onePass = Sample.Projection();
+                ((JArray)onePass["Pass"]).RemoveAt(1);
+
+                var result = app.Result("SaveProjection", new JObject { ["filePath"] = path, ["data"] = onePass }.Arg());
+
+                Assert.Equal(2, (int)result["Result"]);
+                Assert.Equal(earlier, File.ReadAllText(path));
+            }
+        }
+
+        [Fact]
         public void LoadProjection_MissingFile_AnswersError()
         {
             using (var app = new ServiceAppProcess())

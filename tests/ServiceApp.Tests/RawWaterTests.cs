@@ -39,15 +39,17 @@ namespace ServiceApp.Tests
             Assert.Equal(0.0, (double)data["OsmoticPressure"]);
         }
 
-        [Fact]
-        public void CalculateRawWater_CutsIonValuesToSevenDigits()
+        [Theory]
+        [InlineData(5.123456789, 5.123457)]
+        [InlineData(0.00001234567, 0.00001234567)]
+        public void CalculateRawWater_CutsIonValuesToSevenDigits(double value, double expected)
         {
             var projection = Sample.Projection();
-            projection["Ions"][3]["Value"] = 5.123456789;
+            projection["Ions"][3]["Value"] = value;
 
             var data = Calculate("CalculateRawWater", projection);
 
-            Assert.Equal(5.123457, (double)data["Ions"][3]["Value"]);
+            Assert.Equal(expected, (double)data["Ions"][3]["Value"]);
         }
 
         [Fact]
@@ -91,6 +93,36 @@ namespace ServiceApp.Tests
 
             Assert.Equal(300.0, (double)data["Ions"][2]["Value"]);
             Assert.True((double)data["Ions"][10]["Value"] > 250.0);
+            Assert.True(Math.Abs((double)data["CatMeq"] - (double)data["AnMeq"]) < 0.01);
+        }
+
+        [Fact]
+        public void AutoBalanceRawWater_IonsInOtherUnits_AreCountedAndRaisedInThoseUnits()
+        {
+            var projection = Sample.Projection();
+            projection["Ions"][0]["Value"] = 60 / 0.4;
+            projection["Ions"][0]["UnitType"] = "CaCO3";
+            projection["Ions"][2]["Value"] = 150 / 22.99;
+            projection["Ions"][2]["UnitType"] = "meq/L";
+
+            var data = Calculate("AutoBalanceRawWater", projection);
+
+            Assert.Equal(172.2828 / 22.99, (double)data["Ions"][2]["Value"], 0.0001);
+            Assert.Equal(12.2726, (double)data["CatMeq"], 0.0001);
+            Assert.Equal(614.876, (double)data["CationCacO3"], 0.001);
+        }
+
+        [Fact]
+        public void AutoBalanceRawWater_ChlorideAsCaCO3_IsRaisedAsCaCO3()
+        {
+            var projection = Sample.Projection();
+            projection["Ions"][2]["Value"] = 300;
+            projection["Ions"][10]["Value"] = 250 / 0.71;
+            projection["Ions"][10]["UnitType"] = "CaCO3";
+
+            var data = Calculate("AutoBalanceRawWater", projection);
+
+            Assert.Equal(447.2294 / 0.71, (double)data["Ions"][10]["Value"], 0.001);
             Assert.True(Math.Abs((double)data["CatMeq"] - (double)data["AnMeq"]) < 0.01);
         }
     }

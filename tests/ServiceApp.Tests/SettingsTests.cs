@@ -35,14 +35,15 @@ namespace ServiceApp.Tests
             }
         }
 
-        [Fact]
-        public void StartUp_PutsDefaultsInPlaceOfInvalidSettings()
+        [Theory]
+        [InlineData("{\"LogLevel\":\"Loud\",\"LogRetentionDays\":0,\"IterationTimeoutSeconds\":-1,\"LastSavePath\":\"\"}")]
+        [InlineData("")]
+        public void StartUp_PutsDefaultsInPlaceOfInvalidSettings(string settings)
         {
             using (var first = new ServiceAppProcess())
             {
                 first.Exit();
-                File.WriteAllText(Path.Combine(first.AppFolder, "settings.json"),
-                    "{\"LogLevel\":\"Loud\",\"LogRetentionDays\":0,\"IterationTimeoutSeconds\":-1,\"LastSavePath\":\"\"}");
+                File.WriteAllText(Path.Combine(first.AppFolder, "settings.json"), settings);
 
                 using (var app = new ServiceAppProcess(first.Profile))
                 {
