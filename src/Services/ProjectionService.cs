@@ -53,29 +53,28 @@ namespace ServiceApp.Services
                 // serializing, so the file records which build saved it.
                 projection.AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
-                // The JSON is built in memory first, so a failure leaves an existing file as it
-                // was. The file is then created or overwritten.
-                using (StringWriter sw = new StringWriter())
+                // Working on a JObject removes the computed parts from the output only; the
+                // model itself keeps them. StringEnumConverter writes enum values by name rather
+                // than as numbers.
+                JObject proj = JObject.FromObject(projection, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } }));
+                proj.Remove("Membrans");
+                proj.Remove("VPPM");
+                proj.Remove("VCacO3");
+                proj.Remove("VMilli");
+
+                // Expects Pass to hold at least two entries. If there are fewer, the index or
+                // cast throws and the save returns Error before the file is opened.
+                JArray pass = (JArray)proj["Pass"];
+                ((JObject)pass[0]).Remove("CalcData");
+                ((JObject)pass[1]).Remove("CalcData");
+
+                string json = proj.ToString(Formatting.Indented);
+
+                // Creates the file or overwrites an existing one, once the JSON is complete, so a
+                // failure above leaves an existing file as it was.
+                using (StreamWriter sw = new StreamWriter(filePath))
                 {
-                    // Working on a JObject removes the computed parts from the output only; the
-                    // model itself keeps them.
-                    JObject proj = JObject.FromObject(projection, JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } }));
-                    proj.Remove("Membrans");
-                    proj.Remove("VPPM");
-                    proj.Remove("VCacO3");
-                    proj.Remove("VMilli");
-
-                    // Expects Pass to hold at least two entries. If there are fewer, the index or
-                    // cast throws and the save returns Error.
-                    JArray pass = (JArray)proj["Pass"];
-                    ((JObject)pass[0]).Remove("CalcData");
-                    ((JObject)pass[1]).Remove("CalcData");
-
-                    // StringEnumConverter writes enum values by name rather than as numbers.
-                    // FromObject takes it too, since it turns enums into plain values first.
-                    string json = proj.ToString(Formatting.Indented, new StringEnumConverter());
                     sw.Write(json);
-                    File.WriteAllText(filePath, sw.ToString());
                 }
             }
             catch (Exception ex)
