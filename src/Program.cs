@@ -174,7 +174,7 @@ namespace ServiceApp
                 Newtonsoft.Json.Linq.JObject payload_json = Newtonsoft.Json.Linq.JObject.Parse(data);
                 // Throws if "filePath" is absent, because indexing a missing JObject key gives
                 // null.
-                string filePath = ((object)payload_json["filePath"]).ToString();                
+                string filePath = payload_json["filePath"].ToString();                
                 var projectionModel = payload_json["data"].ToObject<ProjectionModel>();
 
                 // Ion types are set on every deserialized projection before any service sees it;

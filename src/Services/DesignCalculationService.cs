@@ -970,7 +970,7 @@ namespace ServiceApp.Services
 			model.Pass[passNumber].CalcData.feed = model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.Rec + model.Pass[passNumber].CalcData.RecircFlow;
 
 			model.Pass[passNumber].CalcData.feedflow = model.Pass[passNumber].CalcData.feed;
-			model.Pass[passNumber].CalcData.recint = (Double)(model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.feed);
+			model.Pass[passNumber].CalcData.recint = model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.feed;
 			model.Pass[passNumber].CalcData.age = model.Pass[passNumber].Age;
 			model.Pass[passNumber].CalcData.sp_fact = model.Pass[passNumber].SaltPassageIncreaseFactor;
 
@@ -1141,7 +1141,7 @@ namespace ServiceApp.Services
 			{
 				// Average feed per vessel: the stage feed less half its share of product, per
 				// minute, over the vessel count. Below 0.1 the projection is rejected.
-				model.Pass[passNumber].CalcData.feedav = (model.Pass[passNumber].CalcData.feed - 0.5 * model.Pass[passNumber].CalcData.prod_snt[i] * model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.prod_toti) / (1440.0 * (Double)model.Pass[passNumber].CalcData.Tube[i]);
+				model.Pass[passNumber].CalcData.feedav = (model.Pass[passNumber].CalcData.feed - 0.5 * model.Pass[passNumber].CalcData.prod_snt[i] * model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.prod_toti) / (1440.0 * model.Pass[passNumber].CalcData.Tube[i]);
 
 				if (model.Pass[passNumber].CalcData.feedav < 0.1)
 				{
@@ -1151,7 +1151,7 @@ namespace ServiceApp.Services
 				String modelNumber = GetModelNumber(model, passNumber, i);
 
 				model.Pass[passNumber].CalcData.deltapav = model.Pass[passNumber].CalcData.deltapav + model.Pass[passNumber].CalcData.pcoef[i] *
-					Math.Pow(model.Pass[passNumber].CalcData.feedav, _elements[modelNumber].pExp) * (Double)model.Pass[passNumber].CalcData.El_tu[i];
+					Math.Pow(model.Pass[passNumber].CalcData.feedav, _elements[modelNumber].pExp) * model.Pass[passNumber].CalcData.El_tu[i];
 
 				// The next stage's feed is this stage's feed less its share of product.
 				model.Pass[passNumber].CalcData.feed = model.Pass[passNumber].CalcData.feed - model.Pass[passNumber].CalcData.prod_snt[i] * model.Pass[passNumber].CalcData.PProd / model.Pass[passNumber].CalcData.prod_toti;
@@ -1188,7 +1188,7 @@ namespace ServiceApp.Services
 				// 40. Only the last pass through the loop, with all stages summed, survives. Rec 1
 				// divides by zero.
 				model.Pass[passNumber].CalcData.press_h = model.Pass[passNumber].CalcData.press_l + model.Pass[passNumber].CalcData.osm_c * (1.0 / (1.0 - model.Pass[passNumber].CalcData.Rec)) +
-					model.Pass[passNumber].CalcData.deltapav + 10.0 * (Double)model.Pass[passNumber].CalcData.nbanks + model.Pass[passNumber].CalcData.avg_ppress;
+					model.Pass[passNumber].CalcData.deltapav + 10.0 * model.Pass[passNumber].CalcData.nbanks + model.Pass[passNumber].CalcData.avg_ppress;
 			}
 
 			return new ServiceResult(Result.Success, null);
@@ -1213,7 +1213,7 @@ namespace ServiceApp.Services
 
 			for (int i = 0; i <= 12; i++)
 			{
-				fmm[i] = 0.001 * ion_ppm[i] / ((Double)ion_data[i].Weight * (1.0 - fc / 1000000.0));
+				fmm[i] = 0.001 * ion_ppm[i] / (ion_data[i].Weight * (1.0 - fc / 1000000.0));
 				yi += fmm[i];
 			}
 
@@ -1312,7 +1312,7 @@ namespace ServiceApp.Services
 				{
 					model.Pass[passNumber].CalcData.Feed_Ret = model.Pass[passNumber].CalcData.fee;
 					model.Pass[passNumber].CalcData.Con_Ret = model.Pass[passNumber].CalcData.con;
-					model.Pass[passNumber].CalcData.avsp = 1.0 - (Double)_elements[GetModelNumber(model, passNumber, 0)].Reject / 100.0;
+					model.Pass[passNumber].CalcData.avsp = 1.0 - _elements[GetModelNumber(model, passNumber, 0)].Reject / 100.0;
 
 					Prod_Conc_ph2(model, passNumber);
 
@@ -1639,7 +1639,7 @@ namespace ServiceApp.Services
 					// The first element's recovery bracket is 0 to 2 × Rec / (stages × elements
 					// per vessel of the first stage). With Rec 0.75, 2 stages and 6 elements, that
 					// is 0 to 0.125.
-					model.Pass[passNumber].CalcData.rec_h = 2.0 * model.Pass[passNumber].CalcData.Rec / ((Double)model.Pass[passNumber].CalcData.nbanks * (Double)model.Pass[passNumber].CalcData.El_tu[0]);
+					model.Pass[passNumber].CalcData.rec_h = 2.0 * model.Pass[passNumber].CalcData.Rec / (model.Pass[passNumber].CalcData.nbanks * model.Pass[passNumber].CalcData.El_tu[0]);
 
 					for (var j = 1; j <= model.Pass[passNumber].CalcData.El_tu[i]; j++)
 					{
@@ -1838,11 +1838,11 @@ namespace ServiceApp.Services
 					// shorter than two characters makes Substring throw.
 					if (_elements[modelNumber].Model.Substring(1, 1) == "6") // 60 type element a value
 					{
-						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp60 * ((Double)model.Pass[passNumber].CalcData.flow_pt / (Double)model.Pass[passNumber].CalcData.flow_bav));
+						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp60 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
 					}
 					else // normal
 					{
-						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp40 * ((Double)model.Pass[passNumber].CalcData.flow_pt / (Double)model.Pass[passNumber].CalcData.flow_bav));
+						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp40 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
 					}
 
 					// TS-80 element

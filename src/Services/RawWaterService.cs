@@ -224,7 +224,7 @@ namespace ServiceApp.Services
                 var wm = Math.Pow(10, -3) * (vppm[i] / ((_MolecularWeights[i].Weight) * (1 - (tds / (Math.Pow(10, 6))))));
 
                 os += wm;
-                ion += wm * Math.Pow((double)_MolecularWeights[i].Valency, 2);
+                ion += wm * Math.Pow(_MolecularWeights[i].Valency, 2);
             }
 
             dIon_str(0.5 * ion);

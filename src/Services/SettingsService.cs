@@ -41,7 +41,7 @@ namespace ServiceApp.Services
             // directory.
             _elementsFullPath = Environment.ExpandEnvironmentVariables("%userprofile%/AppData/Local/TelnoTo-ROAM/" + _elementsFileName);
 
-            ((ISettingsService)this).Settings = new SettingsModel();
+            Settings = new SettingsModel();
         }
 
         /// <summary>
@@ -65,22 +65,22 @@ namespace ServiceApp.Services
                     switch (p.Key.ToLower())
                     {
                         case "lastprojectionby":
-                            ((ISettingsService)this).Settings.LastProjectionBy = p.Value;
+                            Settings.LastProjectionBy = p.Value;
                             break;
                         case "lastsavepath":
-                            ((ISettingsService)this).Settings.LastSavePath = p.Value;
+                            Settings.LastSavePath = p.Value;
                             break;
                         case "lastsavereportpath":
-                            ((ISettingsService)this).Settings.LastSaveReportPath = p.Value;
+                            Settings.LastSaveReportPath = p.Value;
                             break;
                         case "loglevel":
-                            ((ISettingsService)this).Settings.LogLevel = p.Value;
+                            Settings.LogLevel = p.Value;
                             break;
                         case "logretentiondays":
-                            ((ISettingsService)this).Settings.LogRetentionDays = Convert.ToInt32(p.Value);
+                            Settings.LogRetentionDays = Convert.ToInt32(p.Value);
                             break;
                         case "iterationtimeoutseconds":
-                            ((ISettingsService)this).Settings.IterationTimeoutSeconds = Convert.ToInt32(p.Value);
+                            Settings.IterationTimeoutSeconds = Convert.ToInt32(p.Value);
                             break;
                         default:
                             break;
@@ -130,7 +130,7 @@ namespace ServiceApp.Services
                     var json = sr.ReadToEnd();
                     // An empty or "null" file gives null, so a fresh model takes its place and
                     // ValidateSettings fills in the defaults.
-                    ((ISettingsService)this).Settings = JsonConvert.DeserializeObject<SettingsModel>(json) ?? new SettingsModel();
+                    Settings = JsonConvert.DeserializeObject<SettingsModel>(json) ?? new SettingsModel();
                 }
 
                 // Elements come from a separate file and are attached after deserialising, because
@@ -142,7 +142,7 @@ namespace ServiceApp.Services
                     // is reported as Critical.
                     throw new Exception("Elements file is not valid.");
                 }
-                ((ISettingsService)this).Settings.Elements = (Dictionary<string, ElementModel>)elementsLoadResult.Data;
+                Settings.Elements = (Dictionary<string, ElementModel>)elementsLoadResult.Data;
                     
                 // Validate loaded settings
                 var validateResult = ValidateSettings();
@@ -158,7 +158,7 @@ namespace ServiceApp.Services
                 return new ServiceResult(Result.Critical, null);
             }
 
-            _logger.LogInformation($"LoadSettings(): IterationsTimeoutSeconds = {((ISettingsService)this).Settings.IterationTimeoutSeconds}");
+            _logger.LogInformation($"LoadSettings(): IterationsTimeoutSeconds = {Settings.IterationTimeoutSeconds}");
             _logger.LogInformation("LoadSettings(): Success");
 
             return new ServiceResult(Result.Success, null);
@@ -175,7 +175,7 @@ namespace ServiceApp.Services
                 // Passing false truncates any existing file rather than appending to it.
                 using (StreamWriter sw = new StreamWriter(_settingsPath, false))
                 {
-                    var jObject = JObject.FromObject(((ISettingsService)this).Settings);
+                    var jObject = JObject.FromObject(Settings);
                     // Removed so the catalogue is kept only in the elements file and is not
                     // duplicated in the settings.
                     jObject.Remove("Elements");
@@ -206,22 +206,22 @@ namespace ServiceApp.Services
 
             // Deserialising an empty or "null" file yields null, so a fresh model is used in its
             // place.
-            if (((ISettingsService)this).Settings == null)
+            if (Settings == null)
             {
-                ((ISettingsService)this).Settings = new SettingsModel();
+                Settings = new SettingsModel();
             }
 
             // If the LastSavePath stored is null or empty, set it to %UserProfile%\Documents
-            if (String.IsNullOrWhiteSpace(((ISettingsService)this).Settings.LastSavePath))
+            if (String.IsNullOrWhiteSpace(Settings.LastSavePath))
             {
-                ((ISettingsService)this).Settings.LastSavePath = _defaultLastSavePath;
+                Settings.LastSavePath = _defaultLastSavePath;
                 modified = true;
             }
 
             // If the LastSaveReportPath stored is null or empty, set it to %UserProfile%\Documents
-            if (String.IsNullOrWhiteSpace(((ISettingsService)this).Settings.LastSaveReportPath))
+            if (String.IsNullOrWhiteSpace(Settings.LastSaveReportPath))
             {
-                ((ISettingsService)this).Settings.LastSaveReportPath = _defaultLastSaveReportPath;
+                Settings.LastSaveReportPath = _defaultLastSaveReportPath;
                 modified = true;
             }
 
@@ -230,25 +230,25 @@ namespace ServiceApp.Services
             {
                 // Only used to check the stored name; an unknown or null level throws and is reset
                 // to Info.
-                NLog.LogLevel.FromString(((ISettingsService)this).Settings.LogLevel);
+                NLog.LogLevel.FromString(Settings.LogLevel);
             }
             catch (Exception)
             {
-                ((ISettingsService)this).Settings.LogLevel = NLog.LogLevel.Info.ToString();
+                Settings.LogLevel = NLog.LogLevel.Info.ToString();
                 modified = true;
             }
 
             // If the value is less than 1, return back to the default of 5
-            if (((ISettingsService)this).Settings.LogRetentionDays < 1)
+            if (Settings.LogRetentionDays < 1)
             {
-                ((ISettingsService)this).Settings.LogRetentionDays = 5;
+                Settings.LogRetentionDays = 5;
                 modified = true;
             }
 
             // If the value is less than 1, return back to the default of 10
-            if (((ISettingsService)this).Settings.IterationTimeoutSeconds < 1)
+            if (Settings.IterationTimeoutSeconds < 1)
             {
-                ((ISettingsService)this).Settings.IterationTimeoutSeconds = 10;
+                Settings.IterationTimeoutSeconds = 10;
                 modified = true;
             }
 
