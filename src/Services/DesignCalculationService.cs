@@ -166,23 +166,23 @@ namespace ServiceApp.Services
 			// 77 °F gives 25 °C.
 			Double TConFw = model.Pass[0].FeedTempUnit == "C" ? model.Pass[0].FeedTemp : ((model.Pass[0].FeedTemp - 32.0) / 1.8);
 
-			Double fe = 0.0;
-			Double fe2 = 0.0;
-			Double co = 0.0;
-			Double co2 = 0.0;
+			Double rawTds = 0.0;
+			Double feedTds = 0.0;
+			Double pass1ConcTds = 0.0;
+			Double pass2ConcTds = 0.0;
 
 			for (int i = 0; i < 14; i++)
 			{
-				fe += model.Pass[0].CalcData.ion_ppm[i];
-				fe2 += model.Pass[0].CalcData.t_ion_ppm[i];
-				co += model.Pass[0].CalcData.ion_ppmc[i];
-				co2 += model.Pass[1].CalcData.ion_ppmc[i];
+				rawTds += model.Pass[0].CalcData.ion_ppm[i];
+				feedTds += model.Pass[0].CalcData.t_ion_ppm[i];
+				pass1ConcTds += model.Pass[0].CalcData.ion_ppmc[i];
+				pass2ConcTds += model.Pass[1].CalcData.ion_ppmc[i];
 			}
 
 			// CalculateOsmoIon sets model.ionStrength, and the CalculateSaturation right after
 			// reads it. Each pair must stay together, because the next stream overwrites it.
 			_rawWaterService.CalculateOsmoIon(
-				fe,
+				rawTds,
 				model.Pass[0].CalcData.ion_ppm,
 				val =>
 				{
@@ -197,7 +197,7 @@ namespace ServiceApp.Services
 
 			_rawWaterService.CalculateSaturation(TConFw,
 				model.pH,
-				fe,
+				rawTds,
 				model.Pass[0].CalcData.ion_ppm,
 				model.ionStrength,
 				val =>
@@ -231,7 +231,7 @@ namespace ServiceApp.Services
 			);
 
 			_rawWaterService.CalculateOsmoIon(
-				fe2,
+				feedTds,
 				model.Pass[0].CalcData.t_ion_ppm,
 				val =>
 				{
@@ -246,7 +246,7 @@ namespace ServiceApp.Services
 
 			_rawWaterService.CalculateSaturation(TConFw,
 				model.pH,
-				fe2,
+				feedTds,
 				model.Pass[0].CalcData.t_ion_ppm,
 				model.ionStrength,
 				val =>
@@ -280,7 +280,7 @@ namespace ServiceApp.Services
 			);
 
 			_rawWaterService.CalculateOsmoIon(
-				co,
+				pass1ConcTds,
 				model.Pass[0].CalcData.ion_ppmc,
 				val =>
 				{
@@ -296,7 +296,7 @@ namespace ServiceApp.Services
 			// Concentrate streams use the concentrate pH cph from Calc1Pass, not the feed pH.
 			_rawWaterService.CalculateSaturation(TConFw,
 				model.Pass[0].CalcData.cph,
-				co,
+				pass1ConcTds,
 				model.Pass[0].CalcData.ion_ppmc,
 				model.ionStrength,
 				val =>
@@ -330,7 +330,7 @@ namespace ServiceApp.Services
 			);
 
 			_rawWaterService.CalculateOsmoIon(
-				co2,
+				pass2ConcTds,
 				model.Pass[1].CalcData.ion_ppmc,
 				val =>
 				{
@@ -345,7 +345,7 @@ namespace ServiceApp.Services
 
 			_rawWaterService.CalculateSaturation(TConFw,
 				model.Pass[1].CalcData.cph,
-				co2,
+				pass2ConcTds,
 				model.Pass[1].CalcData.ion_ppmc,
 				model.ionStrength,
 				val =>
@@ -378,25 +378,25 @@ namespace ServiceApp.Services
 				}
 			);
 
-			String sScaleant = "",
-					S = "",
-					sWar = "",
-					sWar2 = "",
+			String chemicalUsageText = "",
+					dosageText = "",
+					warnings = "",
+					passWarnings = "",
 					sScalant = "";
 
-			Double SDIndex = 0.0,
-					antiscaIn = 0.0,
-					antiscaIn1 = 0.0,
-					antiscaIn2 = 0.0,
-					antiscaIn3 = 0.0;
+			Double scalantDose = 0.0,
+					scalantVolume = 0.0,
+					scalantPermeateVolume = 0.0,
+					scalantDailyUsage = 0.0,
+					scalantMonthlyUsage = 0.0;
 
 			Dosage(
 				model,
 				0,
-				ref S,
-				ref sWar,
-				ref sWar2,
-				ref sScaleant,
+				ref dosageText,
+				ref warnings,
+				ref passWarnings,
+				ref chemicalUsageText,
 				model.LSI,
 				model.RawWater.KspCaSO4,
 				model.RawWater.KspCaF2,
@@ -404,24 +404,24 @@ namespace ServiceApp.Services
 				model.RawWater.KspBaSO4,
 				model.RawWater.SilicaSat,
 				ref sScalant,
-				ref SDIndex,
-				ref antiscaIn,
-				ref antiscaIn1,
-				ref antiscaIn2,
-				ref antiscaIn3
+				ref scalantDose,
+				ref scalantVolume,
+				ref scalantPermeateVolume,
+				ref scalantDailyUsage,
+				ref scalantMonthlyUsage
 			);
 
-			model.Pass[0].Warnings = sWar2;
+			model.Pass[0].Warnings = passWarnings;
 			// Cleared so pass 2's warnings do not repeat pass 1's.
-			sWar2 = "";
+			passWarnings = "";
 
 			Dosage(
 				model,
 				1,
-				ref S,
-				ref sWar,
-				ref sWar2,
-				ref sScaleant,
+				ref dosageText,
+				ref warnings,
+				ref passWarnings,
+				ref chemicalUsageText,
 				model.Pass2Conc.LSI,
 				model.Pass2Conc.KspCaSO4,
 				model.Pass2Conc.KspCaF2,
@@ -429,14 +429,14 @@ namespace ServiceApp.Services
 				model.Pass2Conc.KspBaSO4,
 				model.Pass2Conc.SilicaSat,
 				ref sScalant,
-				ref SDIndex,
-				ref antiscaIn,
-				ref antiscaIn1,
-				ref antiscaIn2,
-				ref antiscaIn3
+				ref scalantDose,
+				ref scalantVolume,
+				ref scalantPermeateVolume,
+				ref scalantDailyUsage,
+				ref scalantMonthlyUsage
 			);
 
-			model.Pass[1].Warnings = sWar2;
+			model.Pass[1].Warnings = passWarnings;
 
 			if (model.EnablePass2)
 			{
@@ -1573,19 +1573,19 @@ namespace ServiceApp.Services
 			Boolean ok = false;
 			Int32 k;
 
-			Double convFactorArea;
+			Double convFactorPressure;
 			Double convFactorFlow;
 			Double convFactorFlux;
 
 			if (model.Pass[0].UnitType == "imperial")
 			{
-				convFactorArea = 1.0;
+				convFactorPressure = 1.0;
 				convFactorFlow = 1.0;
 				convFactorFlux = 1.0;
 			}
 			else
 			{
-				convFactorArea = _PSItoBAR;
+				convFactorPressure = _PSItoBAR;
 				convFactorFlow = _GPMtoM3;
 				convFactorFlux = _GFDtoLMH;
 			}
@@ -1667,7 +1667,7 @@ namespace ServiceApp.Services
 						// The stored per-element values are in display units. Pressure is psi or
 						// bar. Flow is per-minute flow or its metric form. Flux is flow_pt × 1440
 						// / area, per day per unit area.
-						model.Pass[passNumber].CalcData.pnetiElem[i, j] = convFactorArea * model.Pass[passNumber].CalcData.pneti;
+						model.Pass[passNumber].CalcData.pnetiElem[i, j] = convFactorPressure * model.Pass[passNumber].CalcData.pneti;
 						model.Pass[passNumber].CalcData.betaElem[i, j] = model.Pass[passNumber].CalcData.beta[i];
 						model.Pass[passNumber].CalcData.flowElem[i, j] = convFactorFlow * model.Pass[passNumber].CalcData.flow_pt;
 						model.Pass[passNumber].CalcData.fluxElem[i, j] = convFactorFlux * model.Pass[passNumber].CalcData.flow_pt * 1440.0 / model.Pass[passNumber].CalcData.area[i];
@@ -1759,13 +1759,13 @@ namespace ServiceApp.Services
 		}
 
 		/// <summary>
-		/// Inner bisection on one element's recovery. Here k is the stage index that Iterate passes
-		/// as i, and iteration is not read. rec_av is halved between rec_l and rec_h until the
+		/// Inner bisection on one element's recovery. Iterate passes its stage i as stageIndex, and
+		/// iteration is not read. rec_av is halved between rec_l and rec_h until the
 		/// recovery implied by the computed permeate, flow_pt / flow_ft, agrees with rec_av within
 		/// 5%. Only then are beta, ion passage and the concentrate updated. It returns false on a
 		/// dead end or on timeout.
 		/// </summary>
-		private Boolean Iterate_While(ProjectionModel model, Int32 passNumber, Int32 iteration, Int32 k)
+		private Boolean Iterate_While(ProjectionModel model, Int32 passNumber, Int32 iteration, Int32 stageIndex)
 		{
 			Boolean bok = true;
 			Boolean bok2 = true;
@@ -1791,8 +1791,8 @@ namespace ServiceApp.Services
 					bok = false;
 				}
 
-				model.Pass[passNumber].CalcData.deltap = model.Pass[passNumber].CalcData.pcoef[k] *
-					Math.Pow(model.Pass[passNumber].CalcData.flow_bav, model.Pass[passNumber].CalcData.pExp[k]);
+				model.Pass[passNumber].CalcData.deltap = model.Pass[passNumber].CalcData.pcoef[stageIndex] *
+					Math.Pow(model.Pass[passNumber].CalcData.flow_bav, model.Pass[passNumber].CalcData.pExp[stageIndex]);
 
 				// Net driving pressure is the element inlet pressure, less half the element's
 				// pressure drop, less the mean of feed and concentrate osmotic pressure, less
@@ -1800,7 +1800,7 @@ namespace ServiceApp.Services
 				// term is 10 × (1 + 1.111) / 2 = 10.56.
 				model.Pass[passNumber].CalcData.pneti = model.Pass[passNumber].CalcData.pressf - 0.5 * model.Pass[passNumber].CalcData.deltap -
 					model.Pass[passNumber].CalcData.osm_c * (1.0 + 1.0 / (1.0 - model.Pass[passNumber].CalcData.rec_av)) / 2.0 -
-					model.Pass[passNumber].CalcData.Ppress[k] + model.Pass[passNumber].CalcData.BoostPress[k];
+					model.Pass[passNumber].CalcData.Ppress[stageIndex] + model.Pass[passNumber].CalcData.BoostPress[stageIndex];
 
 				//SB: Revision of low ndp error
 				if (model.Pass[passNumber].CalcData.pneti < 1.0)
@@ -1812,7 +1812,7 @@ namespace ServiceApp.Services
 					model.Pass[passNumber].CalcData.pneti = 0.1;
 				}
 
-				model.Pass[passNumber].CalcData.flow_pt = model.Pass[passNumber].CalcData.afact[k] * model.Pass[passNumber].CalcData.pneti * model.Pass[passNumber].CalcData.area[k] * 0.00001;
+				model.Pass[passNumber].CalcData.flow_pt = model.Pass[passNumber].CalcData.afact[stageIndex] * model.Pass[passNumber].CalcData.pneti * model.Pass[passNumber].CalcData.area[stageIndex] * 0.00001;
 
 				// The 5% test is relative to the mean of the two recoveries. With rec_av 0.10 and
 				// a computed 0.106, 2 × 0.006 / 0.206 = 0.058, so bisection continues.
@@ -1832,21 +1832,21 @@ namespace ServiceApp.Services
 				}
 				else
 				{
-					String modelNumber = GetModelNumber(model, passNumber, k);
+					String modelNumber = GetModelNumber(model, passNumber, stageIndex);
 
 					// The second character of the catalogue Model picks the beta exponent. A Model
 					// shorter than two characters makes Substring throw.
 					if (_elements[modelNumber].Model.Substring(1, 1) == "6") // 60 type element a value
 					{
-						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp60 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
+						model.Pass[passNumber].CalcData.beta[stageIndex] = Math.Exp(_bexp60 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
 					}
 					else // normal
 					{
-						model.Pass[passNumber].CalcData.beta[k] = Math.Exp(_bexp40 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
+						model.Pass[passNumber].CalcData.beta[stageIndex] = Math.Exp(_bexp40 * (model.Pass[passNumber].CalcData.flow_pt / model.Pass[passNumber].CalcData.flow_bav));
 					}
 
 					// TS-80 element
-					if (model.Pass[passNumber].CalcData.col[k] == 2)
+					if (model.Pass[passNumber].CalcData.col[stageIndex] == 2)
 					{
 						model.Pass[passNumber].CalcData.tdsc = Osm_p(model.Pass[passNumber].CalcData.ion_ppmc, model.Pass[passNumber].CalcData.ftemp,
 							val =>
@@ -1866,26 +1866,26 @@ namespace ServiceApp.Services
 					//Permeate and concentrate ion concentrations
 					for (var i = 0; i <= 13; i++)
 					{
-						switch (model.Pass[passNumber].CalcData.col[k])
+						switch (model.Pass[passNumber].CalcData.col[stageIndex])
 						{
 							case 1:
 								model.Pass[passNumber].CalcData.ion_ppmp[i] = model.Pass[passNumber].CalcData.ion_ppmc[i] *
-									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].SB_Type * model.Pass[passNumber].CalcData.rej[k])) /
+									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].SB_Type * model.Pass[passNumber].CalcData.rej[stageIndex])) /
 									(model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.rec_av);
 								break;
 							case 2:
 								model.Pass[passNumber].CalcData.ion_ppmp[i] = model.Pass[passNumber].CalcData.ion_ppmc[i] *
-									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].A153_TS80_Type * model.Pass[passNumber].CalcData.rej[k])) /
+									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].A153_TS80_Type * model.Pass[passNumber].CalcData.rej[stageIndex])) /
 									(model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.rec_av);
 								break;
 							case 3:
 								model.Pass[passNumber].CalcData.ion_ppmp[i] = model.Pass[passNumber].CalcData.ion_ppmc[i] *
-									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].A152_ACM1_Type * model.Pass[passNumber].CalcData.rej[k])) /
+									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].A152_ACM1_Type * model.Pass[passNumber].CalcData.rej[stageIndex])) /
 									(model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.rec_av);
 								break;
 							default:
 								model.Pass[passNumber].CalcData.ion_ppmp[i] = model.Pass[passNumber].CalcData.ion_ppmc[i] *
-									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].Other_Type * model.Pass[passNumber].CalcData.rej[k])) /
+									(1.0 - Math.Pow(1.0 - model.Pass[passNumber].CalcData.rec_av, model.Pass[passNumber].CalcData.Ion_Data[i].Other_Type * model.Pass[passNumber].CalcData.rej[stageIndex])) /
 									(model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.rec_av);
 								break;
 						}
@@ -1900,7 +1900,7 @@ namespace ServiceApp.Services
 						// this element, because Iterate adds it after this call returns, so it is
 						// subtracted here explicitly.
 						model.Pass[passNumber].CalcData.ion_ppmc[i] = (model.Pass[passNumber].CalcData.t_ion_ppm[i] * flowfi - model.Pass[passNumber].CalcData.scp[i] - model.Pass[passNumber].CalcData.scpk[i] -
-							model.Pass[passNumber].CalcData.ion_ppmp[i] * model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.Tube[k]) / ((flowti - model.Pass[passNumber].CalcData.flow_pt) * model.Pass[passNumber].CalcData.Tube[k]);
+							model.Pass[passNumber].CalcData.ion_ppmp[i] * model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.Tube[stageIndex]) / ((flowti - model.Pass[passNumber].CalcData.flow_pt) * model.Pass[passNumber].CalcData.Tube[stageIndex]);
 					}
 
 					//cali CP
@@ -1950,19 +1950,19 @@ namespace ServiceApp.Services
 			Double salinity = 0.0;
 			Double productTds = 0.0;
 
-			Double convFactorArea;
+			Double convFactorPressure;
 			Double convFactorFlow;
 			Double convFactorFlux;
 
 			if (model.Pass[0].UnitType == "imperial")
 			{
-				convFactorArea = 1.0;
+				convFactorPressure = 1.0;
 				convFactorFlow = 1.0;
 				convFactorFlux = 1.0;
 			}
 			else
 			{
-				convFactorArea = _PSItoBAR;
+				convFactorPressure = _PSItoBAR;
 				convFactorFlow = _GPMtoM3;
 				convFactorFlux = _GFDtoLMH;
 			}
@@ -2007,7 +2007,7 @@ namespace ServiceApp.Services
 					model.Pass[passNumber].CalcData.fee = feedPressure;
 				}
 
-				model.Pass[passNumber].StageData[i].FeedPressure = convFactorArea * feedPressure;
+				model.Pass[passNumber].StageData[i].FeedPressure = convFactorPressure * feedPressure;
 
 				if (feedPressure < 0.0)
 				{
@@ -2027,7 +2027,7 @@ namespace ServiceApp.Services
 					concPressure = model.Pass[passNumber].CalcData.press_feed[i + 1] + model.Pass[passNumber].CalcData.BoostPress[i] + model.Pass[passNumber].CalcData.BoostPress[i - 1] + model.Pass[passNumber].CalcData.BoostPress[i - 2];
 				}
 
-				model.Pass[passNumber].StageData[i].ConcentratedPressure = convFactorArea * concPressure;
+				model.Pass[passNumber].StageData[i].ConcentratedPressure = convFactorPressure * concPressure;
 				model.Pass[passNumber].CalcData.con = concPressure;
 
 				if (concPressure < 0.0)
@@ -2172,14 +2172,15 @@ namespace ServiceApp.Services
 		}
 
 		/// <summary>
-		/// S and v are replaced on each call, u is appended to, and Satindex receives model.LSI.
+		/// dosageText and chemicalUsageText are replaced on each call, passWarnings is appended to,
+		/// and Satindex receives model.LSI.
 		/// </summary>
 		private void Dosage(ProjectionModel model,
 		                    Int32 passNumber,
-							ref String S,  //Dosage text
-							ref String t,  //First set of warnings
-							ref String u,  //Second set of warnings
-							ref String v,
+							ref String dosageText,
+							ref String warnings,
+							ref String passWarnings,
+							ref String chemicalUsageText,
 							Double Satindex,
 							Double CaSulfateSat,
 							Double CaFluorideSat,
@@ -2187,11 +2188,11 @@ namespace ServiceApp.Services
 							Double BariumSulfateSat,
 							Double SilicaSat,
 							ref String sScalant,
-							ref Double d1,
-							ref Double d2,
-							ref Double d3,
-							ref Double d4,
-							ref Double d5)
+							ref Double scalantDose,
+							ref Double scalantVolume,
+							ref Double scalantPermeateVolume,
+							ref Double scalantDailyUsage,
+							ref Double scalantMonthlyUsage)
 		{
 			String series;
 
@@ -2342,7 +2343,7 @@ namespace ServiceApp.Services
 					break;
 			}
 
-			S = "For optimum system performance, treatment should include Tripol " + series + " series antiscalant at a dosage rate of " + Cva1.ToString("0.0") + " ppm. ";
+			dosageText = "For optimum system performance, treatment should include Tripol " + series + " series antiscalant at a dosage rate of " + Cva1.ToString("0.0") + " ppm. ";
 
 			String chemicalUsage;
 
@@ -2350,24 +2351,24 @@ namespace ServiceApp.Services
 			{
 				if (antiscalantRate >= 2.0)
 				{
-					S = S + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
+					dosageText = dosageText + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
 				}
 				else
 				{
-					S = S + " You will be required to mix a diluted solution of antiscalant. ";
-					S = S + "For every 10 gallons of volume in your solution tank, mix " + antiscalantVolume.ToString("0.0") + " gallons of ";
-					S = S + "antiscalant with " + permeateVolume.ToString("0.0") + " gallons of RO permeate water. ";
-					S = S + "Inject this solution into the RO feedstream at a rate of 3 ml/min. ";
+					dosageText = dosageText + " You will be required to mix a diluted solution of antiscalant. ";
+					dosageText = dosageText + "For every 10 gallons of volume in your solution tank, mix " + antiscalantVolume.ToString("0.0") + " gallons of ";
+					dosageText = dosageText + "antiscalant with " + permeateVolume.ToString("0.0") + " gallons of RO permeate water. ";
+					dosageText = dosageText + "Inject this solution into the RO feedstream at a rate of 3 ml/min. ";
 				}
-				S = S + "Antiscalant should be injected at a point where there is a turbulent ";
-				S = S + "flow prior to or just after the pre-RO cartridge filters. The most common ";
-				S = S + "injection point is just prior to or just after the pre-RO cartridge filters.";
-				S = S + Environment.NewLine + Environment.NewLine;
+				dosageText = dosageText + "Antiscalant should be injected at a point where there is a turbulent ";
+				dosageText = dosageText + "flow prior to or just after the pre-RO cartridge filters. The most common ";
+				dosageText = dosageText + "injection point is just prior to or just after the pre-RO cartridge filters.";
+				dosageText = dosageText + Environment.NewLine + Environment.NewLine;
 
-				S = S + "Operating 24 hours per day, the maximum daily antiscalant usage ";
-				S = S + "will be " + dailyUsage.ToString("0.0") + " gallons. Operating 24 hours per day for 30 days each month, ";
-				S = S + "the maximum monthly antiscalant usage will be " + monthlyUsage.ToString("0.0") + " gallons.";
-				S = S + Environment.NewLine + Environment.NewLine;
+				dosageText = dosageText + "Operating 24 hours per day, the maximum daily antiscalant usage ";
+				dosageText = dosageText + "will be " + dailyUsage.ToString("0.0") + " gallons. Operating 24 hours per day for 30 days each month, ";
+				dosageText = dosageText + "the maximum monthly antiscalant usage will be " + monthlyUsage.ToString("0.0") + " gallons.";
+				dosageText = dosageText + Environment.NewLine + Environment.NewLine;
 
 				chemicalUsage = "Operating 24 hours per day, the maximum daily usage of " + chemical + " will ";
 				chemicalUsage = chemicalUsage + "be " + model.Pass[0].CalcData.dos_daily.ToString("0.0") + " pounds.";
@@ -2376,31 +2377,31 @@ namespace ServiceApp.Services
 				chemicalUsage = chemicalUsage + "be " + model.Pass[0].CalcData.dos_monthly.ToString("0.0") + " pounds.";
 				chemicalUsage = chemicalUsage + Environment.NewLine + Environment.NewLine;
 
-				v = chemicalUsage;
+				chemicalUsageText = chemicalUsage;
 			}
 			else
 			{
 				if (antiscalantRate >= 2.0)
 				{
-					S = S + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
+					dosageText = dosageText + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
 				}
 				else
 				{
-					S = S + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
-					S = S + " You will be required to mix a diluted solution of antiscalant. ";
-					S = S + "For every 38 liters of volume in your solution tank, mix " + (3.8 * antiscalantVolume).ToString("0.0") + " liters of ";
-					S = S + "antiscalant with " + (3.8 * permeateVolume).ToString("0.0") + " liters of RO permeate water. ";
-					S = S + "Inject this solution into the RO feedstream at a rate of 3 ml/min. ";
+					dosageText = dosageText + "Inject " + antiscalantRate.ToString("0.0") + " ml/min into the RO feedstream. ";
+					dosageText = dosageText + " You will be required to mix a diluted solution of antiscalant. ";
+					dosageText = dosageText + "For every 38 liters of volume in your solution tank, mix " + (3.8 * antiscalantVolume).ToString("0.0") + " liters of ";
+					dosageText = dosageText + "antiscalant with " + (3.8 * permeateVolume).ToString("0.0") + " liters of RO permeate water. ";
+					dosageText = dosageText + "Inject this solution into the RO feedstream at a rate of 3 ml/min. ";
 				}
-				S = S + "Antiscalant should be injected at a point where there is a turbulent ";
-				S = S + "flow prior to or just after the pre-RO cartridge filters. The most common ";
-				S = S + "injection point is just prior to or just after the pre-RO cartridge filters.";
-				S = S + Environment.NewLine + Environment.NewLine;
+				dosageText = dosageText + "Antiscalant should be injected at a point where there is a turbulent ";
+				dosageText = dosageText + "flow prior to or just after the pre-RO cartridge filters. The most common ";
+				dosageText = dosageText + "injection point is just prior to or just after the pre-RO cartridge filters.";
+				dosageText = dosageText + Environment.NewLine + Environment.NewLine;
 
-				S = S + "Operating 24 hours per day, the maximum daily antiscalant usage ";
-				S = S + "will be " + dailyUsage.ToString("0.0") + " liters. Operating 24 hours per day for 30 days each month, ";
-				S = S + "the maximum monthly antiscalant usage will be " + monthlyUsage.ToString("0.0") + " liters.";
-				S = S + Environment.NewLine + Environment.NewLine;
+				dosageText = dosageText + "Operating 24 hours per day, the maximum daily antiscalant usage ";
+				dosageText = dosageText + "will be " + dailyUsage.ToString("0.0") + " liters. Operating 24 hours per day for 30 days each month, ";
+				dosageText = dosageText + "the maximum monthly antiscalant usage will be " + monthlyUsage.ToString("0.0") + " liters.";
+				dosageText = dosageText + Environment.NewLine + Environment.NewLine;
 
 				chemicalUsage = "Operating 24 hours per day, the maximum daily usage of " + chemical + " will ";
 				chemicalUsage = chemicalUsage + "be " + model.Pass[0].CalcData.dos_daily.ToString("0.0") + " kgs.";
@@ -2409,7 +2410,7 @@ namespace ServiceApp.Services
 				chemicalUsage = chemicalUsage + "be " + model.Pass[0].CalcData.dos_monthly.ToString("0.0") + " kgs.";
 				chemicalUsage = chemicalUsage + Environment.NewLine + Environment.NewLine;
 
-				v = chemicalUsage;
+				chemicalUsageText = chemicalUsage;
 			}
 
 			//Warnings
@@ -2521,32 +2522,32 @@ namespace ServiceApp.Services
 				Warn2[19] = true;
 			}
 
-			// Each call appends a newline and its warnings. Calc clears sWar2 between passes.
-			u = u + Environment.NewLine;
+			// Each call appends a newline and its warnings. Calc clears passWarnings between passes.
+			passWarnings = passWarnings + Environment.NewLine;
 
 			for (var i = 0; i <= 19; i++)
 			{
 				if (Warn2[i])
 				{
-					u = u + Warn[i] + Environment.NewLine;
+					passWarnings = passWarnings + Warn[i] + Environment.NewLine;
 				}
 			}
 
 			if (exceeded)
 			{
-				u = u + Environment.NewLine + "Maximum saturations may sometimes be exceeded. Please contact TELNOTO for more information.";
+				passWarnings = passWarnings + Environment.NewLine + "Maximum saturations may sometimes be exceeded. Please contact TELNOTO for more information.";
 			}
 
-			// The outputs are filled only when sScalant is non-empty. Calc passes "", so d1 to d5
-			// stay 0.
+			// The outputs are filled only when sScalant is non-empty. Calc passes "", so the scalant
+			// values stay 0.
 			if (sScalant != "")
 			{
 				sScalant = series;
-				d1 = Cva1;
-				d2 = antiscalantVolume;
-				d3 = permeateVolume;
-				d4 = dailyUsage;
-				d5 = monthlyUsage;
+				scalantDose = Cva1;
+				scalantVolume = antiscalantVolume;
+				scalantPermeateVolume = permeateVolume;
+				scalantDailyUsage = dailyUsage;
+				scalantMonthlyUsage = monthlyUsage;
 			}
 		}
 

@@ -8,9 +8,9 @@ namespace ServiceApp.Services
 {
     public class ReportService : IReportService
     {
-        private ILogger<ProjectionService> _logger { get; set; }
+        private ILogger<ReportService> _logger { get; set; }
 
-        public ReportService(ILogger<ProjectionService> logger)
+        public ReportService(ILogger<ReportService> logger)
         {
             _logger = logger;
         }
@@ -31,7 +31,7 @@ namespace ServiceApp.Services
             }
             catch (Exception e)
             {
-                _logger.LogError(e, "SaveReport(): Exception writing settings file.");
+                _logger.LogError(e, "SaveReport(): Exception writing report file.");
                 return new ServiceResult(Enums.Result.Error, null);
             }
 

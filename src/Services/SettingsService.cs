@@ -282,7 +282,7 @@ namespace ServiceApp.Services
 
             if (!File.Exists(_elementsFullPath))
             {
-                _logger.LogInformation($"LoadElements(): Settings file doesn't exist");
+                _logger.LogInformation($"LoadElements(): Elements file doesn't exist");
                 _logger.LogInformation("Current Dir: " + AppDomain.CurrentDomain.BaseDirectory);
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "/" + _elementsFileName))
                 {
