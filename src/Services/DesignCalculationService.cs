@@ -1004,12 +1004,10 @@ namespace ServiceApp.Services
 			{
 				String modelNumber = GetModelNumber(model, passNumber, i);
 
-				//STEP 1: TCor
 				model.Pass[passNumber].CalcData.TCor = Math.Exp(_elements[modelNumber].TCor * (1.0 / (273.0 + model.Pass[passNumber].CalcData.ftemp) - 1.0 / (273.0 + 25.0)));
-				//STEP 1 End
 
 
-				//STEP 2 ROJECTION - element model and rejection for ions
+				//Element model and rejection for ions
 				model.Pass[passNumber].CalcData.pnetn[i] = _elements[modelNumber].PSTD;
 				String elementType = _elements[modelNumber].Model;
 
@@ -1085,10 +1083,9 @@ namespace ServiceApp.Services
 						}
 					}
 				}
-				//STEP 2 End
 
 
-				//STEP 3 ROJECTION - membrane information
+				//Membrane information
 				model.Pass[passNumber].CalcData.el_bank[i] = model.Pass[passNumber].CalcData.El_tu[i] * model.Pass[passNumber].CalcData.Tube[i];
 				model.Pass[passNumber].CalcData.area[i] = _elements[modelNumber].area;
 				model.Pass[passNumber].CalcData.TotalArea = model.Pass[passNumber].CalcData.TotalArea + model.Pass[passNumber].CalcData.el_bank[i] * model.Pass[passNumber].CalcData.area[i];
@@ -1114,7 +1111,6 @@ namespace ServiceApp.Services
 				model.Pass[passNumber].CalcData.afact[i] = model.Pass[passNumber].CalcData.afact[i] * (1.0 + model.Pass[passNumber].CalcData.leak[i]);
 
 				model.Pass[passNumber].CalcData.pExp[i] = _elements[modelNumber].pExp;
-				//STEP 3 End
 			}
 		}
 
