@@ -1367,13 +1367,12 @@ namespace ServiceApp.Services
 		/// </summary>
 		private ServiceResult CalcWithRecirc(ProjectionModel model)
 		{
-			Double RecEnter = model.Pass[0].RecircFlow;
 			Double RecF = model.Pass[0].RecircFlow;
 
 			FlowConv(model, 0);
 
 			// After FlowConv, RecEnter is in the internal per-day unit, the same unit as PProd.
-			RecEnter = model.Pass[0].CalcData.Recirc;
+			Double RecEnter = model.Pass[0].CalcData.Recirc;
 			model.Pass[0].CalcData.RecircFlowOriginal = RecEnter;
 
 			Double reco = model.Pass[0].Recovery / 100.0;
@@ -1886,17 +1885,14 @@ namespace ServiceApp.Services
 								break;
 						}
 
-						Double flowfi = model.Pass[passNumber].CalcData.flow_feed[0];
-						Double flowti = model.Pass[passNumber].CalcData.flow_ft;
-
 						// Concentrate leaving this element comes from a mass balance. It takes the
 						// ions fed to the pass, less the salt already in permeate from earlier
 						// stages (scp) and earlier elements of this stage (scpk), less this
 						// element's permeate, and divides by the flow left. scpk does not yet hold
 						// this element, because Iterate adds it after this call returns, so it is
 						// subtracted here explicitly.
-						model.Pass[passNumber].CalcData.ion_ppmc[i] = (model.Pass[passNumber].CalcData.t_ion_ppm[i] * flowfi - model.Pass[passNumber].CalcData.scp[i] - model.Pass[passNumber].CalcData.scpk[i] -
-							model.Pass[passNumber].CalcData.ion_ppmp[i] * model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.Tube[stageIndex]) / ((flowti - model.Pass[passNumber].CalcData.flow_pt) * model.Pass[passNumber].CalcData.Tube[stageIndex]);
+						model.Pass[passNumber].CalcData.ion_ppmc[i] = (model.Pass[passNumber].CalcData.t_ion_ppm[i] * model.Pass[passNumber].CalcData.flow_feed[0] - model.Pass[passNumber].CalcData.scp[i] - model.Pass[passNumber].CalcData.scpk[i] -
+							model.Pass[passNumber].CalcData.ion_ppmp[i] * model.Pass[passNumber].CalcData.flow_pt * model.Pass[passNumber].CalcData.Tube[stageIndex]) / ((model.Pass[passNumber].CalcData.flow_ft - model.Pass[passNumber].CalcData.flow_pt) * model.Pass[passNumber].CalcData.Tube[stageIndex]);
 					}
 
 					//cali CP
@@ -2309,8 +2305,7 @@ namespace ServiceApp.Services
 				permeateVolume = 10.0 - antiscalantVolume;
 			}
 
-			bool IsMetric;
-			IsMetric = model.Pass[0].UnitType == "metric";
+			bool IsMetric = model.Pass[0].UnitType == "metric";
 
 			if (!IsMetric)
 			{
